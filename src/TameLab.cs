@@ -7,9 +7,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Managers;
 using Jotunn.Utils;
-using Elralix;
 using Elralix.Bank;
 using ElralixPath;
 using TameLab.Core;
@@ -175,7 +173,7 @@ namespace TameLab
             {
                 // The shortfall is shown only for missing money. Other refusals show just the name
                 // and price.
-                PathTabs.Line(deal == Deal.NotEnoughMoney ? $"{name} (не хватает {price - _state.Balance})" : name);
+                PathTabs.Line(deal == Deal.NeedCoins ? $"{name} (не хватает {price - _state.Balance})" : name);
                 return;
             }
             string arg = StableRules.BuyArg(good, tier);

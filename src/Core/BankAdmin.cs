@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Sansara.Admin;
-using Sansara.Bank;
+using Elralix.Admin;
+using Elralix.Bank;
 
 namespace TameLab.Core {
     /// <summary>Administrator commands of the bank module: balances outlive their holders, so they take identifiers, and a change survives a restart only when the file is written before it is acknowledged.</summary>

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Sansara.Admin;
+using Elralix.Admin;
 
 namespace TameLab.Core {
     /// <summary>The verbs and replies of the tame module's administrator console: plain strings; the game implements <see cref="ITameHost"/> and the consoles call <see cref="Handle"/>.</summary>
