@@ -252,6 +252,9 @@ namespace Stubs
                     case "press":
                         Output.Line(Tab(w[1], string.Join(" ", w.Skip(2))));
                         break;
+                    case "send":
+                        ZNet.Run(_players[w[1]].Side, () => ZNet.instance.GetServerRPC().Invoke(w[2], w.Skip(3).Concat(new[] { "", "" }).Take(2).ToArray<object>()));
+                        break;
                     case "wait":
                         Wait(Number(w[1]));
                         break;
@@ -285,7 +288,7 @@ namespace Stubs
                         Creature(w[1]).Damage(float.MaxValue);
                         break;
                     default:
-                        Output.Line("commands: join go admin chest tab press wait wild look hurt heal feed tame kill");
+                        Output.Line("commands: join go admin chest tab press send wait wild look hurt heal feed tame kill");
                         break;
                 }
             }

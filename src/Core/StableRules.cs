@@ -58,9 +58,9 @@ namespace TameLab.Core {
         public static void Orbit(float radius, double time, int seed, out float x, out float height, out float z) {
             // A radius below one is raised to one, which also keeps the angular speed finite.
             double r = Math.Max(1, radius);
-            // Only the low 16 bits of the seed set the phase, mapped onto 0..2π; seeds equal in
-            // those bits orbit in step.
-            double offset = (seed & 0xFFFF) / 65536.0 * 2 * Math.PI;
+            // Only the low 16 bits of the seed, scattered by a golden-ratio factor so that
+            // consecutive ids sit far apart, set the phase, mapped onto 0..2π.
+            double offset = ((seed * 40503) & 0xFFFF) / 65536.0 * 2 * Math.PI;
             // Dividing by the radius keeps the speed along the path at OrbitSpeed: at radius 10
             // the angle grows by 0.4 rad per second.
             double angle = time * OrbitSpeed / r + offset;
