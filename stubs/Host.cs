@@ -32,7 +32,7 @@ namespace Stubs
 
     public sealed class GameServer : IDisposable
     {
-        public const float FrameSeconds = 0.1f;
+        public const float FrameSeconds = 0.125f;
         public const string RoleKey = "elralix.PortalHall.role";
         /// <summary>Where the Portal Hall mod places the bank chest, by the Hall of Fame's west wall.</summary>
         public static readonly Vector3 ChestSpot = new Vector3(10805f, 0f, 300f);
