@@ -259,6 +259,8 @@ namespace Stubs
                         Wait(Number(w[1]));
                         break;
                     case "wild":
+                        if (ZNetScene.instance.GetPrefab(w[1])?.GetComponent<Character>() == null)
+                            throw new ArgumentException("no creature prefab " + w[1]);
                         ZDO wild = ZDOMan.instance.CreateNewZDO(new Vector3(Number(w[2]), 0f, Number(w[3])), w[1].GetStableHashCode());
                         if (w.Length > 4)
                             wild.Set(ZDOVars.s_overrideHoverName, string.Join(" ", w.Skip(4)));
