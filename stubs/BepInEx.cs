@@ -280,29 +280,18 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
         EveryoneMustHaveMod,
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
         Minor,
-        Patch,
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibility : Attribute
     {
-        public NetworkCompatibility(CompatibilityLevel enforce, VersionStrictness strictness)
-        {
-            EnforceModOnClients = enforce;
-            EnforceSameVersion = strictness;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibility(CompatibilityLevel enforce, VersionStrictness strictness) { }
     }
 
     /// <summary>Tags a setting for the config manager; the stand-in only carries it.</summary>

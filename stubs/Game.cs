@@ -65,9 +65,6 @@ public sealed class ZDO
     public enum ObjectType
     {
         Default,
-        Prioritized,
-        Solid,
-        Terrain,
     }
 
     private static uint s_revisions;
@@ -376,7 +373,7 @@ public class ZNetScene : MonoBehaviour
         if (!m_instances.TryGetValue(id, out GameObject go))
         {
             ZNetView.s_initZDO = zdo;
-            m_instances[id] = go = Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+            m_instances[id] = go = Instantiate(prefab, zdo.GetPosition());
             ZNetView.s_initZDO = null;
         }
         go.transform.position = zdo.GetPosition();

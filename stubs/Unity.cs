@@ -24,12 +24,11 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         /// <summary>A copy of the object with copies of its components, active, Awake run on each.</summary>
-        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
+        public static GameObject Instantiate(GameObject original, Vector3 position)
         {
             var copy = new GameObject(original.name + "(Clone)");
             copy.SetActive(false);
             copy.transform.position = position;
-            copy.transform.rotation = rotation;
             foreach (Component c in original.m_components)
                 if (!(c is Transform))
                     copy.m_components.Add(c.CopyTo(copy));
@@ -120,12 +119,9 @@ namespace UnityEngine
     public sealed class Transform : Component
     {
         public Vector3 position;
-        public Quaternion rotation = Quaternion.identity;
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public sealed class Sprite : Object { }
 
@@ -188,7 +184,6 @@ namespace UnityEngine
         }
 
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 zero => default;
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
