@@ -270,8 +270,9 @@ namespace Stubs
                         Output.Line(Look(w[1]));
                         break;
                     case "hurt":
-                        Creature(w[1]).Damage(Number(w[2]));
-                        if (ZDOMan.instance.GetZDO(Find(w[1]).m_uid) != null)
+                        Character hurt = Creature(w[1]);
+                        hurt.Damage(Number(w[2]));
+                        if (!hurt.IsDead())
                             Output.Line(Look(w[1]));
                         break;
                     case "heal":
