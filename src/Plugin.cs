@@ -57,24 +57,24 @@ namespace TameLab
             VoltureLimit = Config.Bind("Stable", "MaxVolturesPerPlayer", 10,
                 new ConfigDescription("Сколько живых ручных стервулканников может быть у игрока; их создаёт только администратор (elralix tame spawn), в Лавке их нет.",
                     new AcceptableValueRange<int>(0, 100)));
-            CallCooldown = Config.Bind("Stable", "CallCooldownSeconds", 60f,
+            CallCooldown = Config.Bind("Stable", "CallCooldownSeconds", StableRules.DefaultCallCooldownSeconds,
                 new ConfigDescription("Пауза в секундах между призывами своих существ кнопкой «Позвать» в окне F8 (существа переносятся к игроку из любого места).",
                     new AcceptableValueRange<float>(0f, 3600f)));
             StableRadius = Config.Bind("Stable", "BuyRadius", 30f,
                 "Покупать можно не дальше стольких метров от сундука счёта (весь Чертог славы); 0 — откуда угодно.");
             /* Характеристики — у всех ручных существ, не только из Лавки. */
-            PetHealthMultiplier = Config.Bind("Pet", "HealthMultiplier", 3f,
+            PetHealthMultiplier = Config.Bind("Pet", "HealthMultiplier", StableRules.DefaultHealthMultiplier,
                 new ConfigDescription("Во сколько раз у ручного существа больше здоровья, чем у дикого того же уровня. Дикие не меняются.",
                     new AcceptableValueRange<float>(1f, 10f), new ConfigurationManagerAttributes { IsAdminOnly = true }));
-            PetRegenMinutes = Config.Bind("Pet", "RegenMinutes", 15f,
+            PetRegenMinutes = Config.Bind("Pet", "RegenMinutes", StableRules.DefaultRegenMinutes,
                 new ConfigDescription("За сколько минут ручное существо само восстанавливает здоровье от нуля до полного. В игре 60 минут.",
                     new AcceptableValueRange<float>(1f, 120f), new ConfigurationManagerAttributes { IsAdminOnly = true }));
-            BatFollowDistance = Config.Bind("Pet", "BatFollowDistance", 10f,
+            BatFollowDistance = Config.Bind("Pet", "BatFollowDistance", StableRules.DefaultBatFollowDistance,
                 new ConfigDescription("На каком расстоянии в метрах ручные летучие мыши и стервулканники кружат вокруг хозяина (в игре все ручные держатся в 3 м). Дальше двойного расстояния летят к хозяину напрямую.",
                     new AcceptableValueRange<float>(3f, 30f), new ConfigurationManagerAttributes { IsAdminOnly = true }));
 
             AdminChannel.Register("bank", BankAdmin.Verbs, Stable.Instance.HandleAdmin, Log);
-            AdminChannel.Register("tame", TameAdmin.Verbs, Herd.HandleAdmin, Log);
+            AdminChannel.Register(TameAdmin.Module, TameAdmin.Verbs, Herd.HandleAdmin, Log);
             ShopTab.Register();
 
             new Harmony(Guid).PatchAll();
