@@ -51,7 +51,7 @@ namespace TameLab
                         Uid = zdo.m_uid.ToString(),
                         Prefab = good.Prefab,
                         Level = Math.Max(1, zdo.GetInt(ZDOVars.s_level, 1)),
-                        OwnerId = zdo.GetString("elralix.TameLab.owner", ""),
+                        OwnerId = zdo.GetString(Stable.OwnerKey, ""),
                         OwnerName = zdo.GetString(ZDOVars.s_follow, ""),
                         X = pos.x,
                         Z = pos.z,

@@ -526,8 +526,8 @@ namespace TameLab
             // Only the sector holding the hall is searched. The chest and sign are recognised by
             // the role key, not by position.
             ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(FameAnchor), new SimulationDistance(1, 0, true), _found, null);
-            _chest = _found.FirstOrDefault(z => z.GetString(RoleKey, "") == "bank.chest");
-            ZDO sign = _found.FirstOrDefault(z => z.GetString(RoleKey, "") == "bank.sign");
+            _chest = _found.FirstOrDefault(z => z.GetString(RoleKey, "") == StableRules.ChestRole);
+            ZDO sign = _found.FirstOrDefault(z => z.GetString(RoleKey, "") == StableRules.SignRole);
             if (_chest == null)
             {
                 if (!_missingReported)
@@ -540,7 +540,7 @@ namespace TameLab
             _missingReported = false;
             if (sign != null)
             {
-                SetSign(sign, "Счёт: кладите монеты. Покупки в окне F8");
+                SetSign(sign, StableRules.SignText);
             }
             try
             {
@@ -592,7 +592,7 @@ namespace TameLab
             {
                 if (all.Count > 0)
                 {
-                    Message(peer, "Этот сундук принимает только монеты.");
+                    Message(peer, StableRules.OnlyCoins);
                 }
                 _handled = chest.DataRevision;
                 return;
