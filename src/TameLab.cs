@@ -566,7 +566,7 @@ namespace TameLab
             byte[] items = chest.GetByteArray(ZDOVars.s_items);
             // _handled holds the last processed revision. Only changed contents are counted, and
             // an empty chest is never handled.
-            if (items == null || items.Length == 0 || _handled == (long)chest.DataRevision)
+            if (items == null || items.Length == 0 || _handled == chest.DataRevision)
             {
                 return;
             }

@@ -79,10 +79,9 @@ namespace TameLab.Core {
                 name = accounts.Players.TryGetValue(id, out CoinAccount known) ? known.Name : "";
                 return true;
             }
-            string typed = who;
             // The first account whose stored name matches ignoring case wins; duplicate names
             // resolve to whichever key the dictionary yields first.
-            string match = accounts.Players.Keys.FirstOrDefault(k => string.Equals(accounts.Players[k].Name, typed, StringComparison.OrdinalIgnoreCase));
+            string match = accounts.Players.Keys.FirstOrDefault(k => string.Equals(accounts.Players[k].Name, who, StringComparison.OrdinalIgnoreCase));
             if (match != null) {
                 id = match;
                 name = accounts.Players[match].Name;
