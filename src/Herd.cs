@@ -38,11 +38,11 @@ namespace TameLab
                 if (!Plugin.Added.Contains(good.Prefab))
                     continue;
                 all.Clear();
-                int count = 0;
+                int page = 0;
                 // The iterative call returns false until it has walked every ZDO of the prefab,
-                // filling the list and advancing count between calls, so this loop runs until the
+                // filling the list and advancing page between calls, so this loop runs until the
                 // list is complete.
-                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(good.Prefab, all, ref count)) { }
+                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(good.Prefab, all, ref page)) { }
                 foreach (var zdo in all.Where(z => z.GetBool(ZDOVars.s_tamed, false)))
                 {
                     Vector3 pos = zdo.GetPosition();

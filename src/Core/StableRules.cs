@@ -255,13 +255,13 @@ namespace TameLab.Core {
                 return null;
             // Any malformed item rejects the whole state rather than dropping that item.
             for (int i = 4; i < parts.Length; i++) {
-                string[] parts2 = parts[i].Split('|');
+                string[] itemParts = parts[i].Split('|');
                 var item = new ShopItem();
-                if (parts2.Length != 3 || parts2[0] == "" || !int.TryParse(parts2[1], NumberStyles.Integer, inv, out item.Owned))
+                if (itemParts.Length != 3 || itemParts[0] == "" || !int.TryParse(itemParts[1], NumberStyles.Integer, inv, out item.Owned))
                     return null;
-                item.Prefab = parts2[0];
+                item.Prefab = itemParts[0];
                 // Prices must be three positive numbers, exactly as ParsePrices demands.
-                item.Prices = StableRules.ParsePrices(parts2[2]);
+                item.Prices = StableRules.ParsePrices(itemParts[2]);
                 if (item.Prices == null)
                     return null;
                 s.Items.Add(item);

@@ -145,8 +145,8 @@ namespace TameLab.Core {
             return $"у {name} уже {owned} {what} при пределе {limit}: можно создать ещё {room}";
         }
 
-        static string Spawn(AdminCommand line, string adminId, ITameHost host) {
-            if (!TryParseSpawn(line, out Good good, out int tier, out int count, out string who, out string failure))
+        static string Spawn(AdminCommand command, string adminId, ITameHost host) {
+            if (!TryParseSpawn(command, out Good good, out int tier, out int count, out string who, out string failure))
                 return failure;
             if (!host.FindTarget(who, adminId, out var owner, out var name, out failure))
                 return failure;
